@@ -21,7 +21,7 @@ namespace Proxy.Tests {
     public TlsTestServer (bool trusted)
     {
       this.trusted = trusted;
-      var request = new CertificateRequest ("CN=localhost", RSA.Create (2048), HashAlgorithmName.SHA256,
+      var request = new CertificateRequest ("CN=TlsTestServer", RSA.Create (2048), HashAlgorithmName.SHA256,
                                             RSASignaturePadding.Pkcs1);
       var names = new SubjectAlternativeNameBuilder ();
       names.AddDnsName ("localhost");

@@ -14,10 +14,9 @@ namespace Proxy.Mono.Transport.TransportSSL {
   public class TlsUpgradeProvider : ITlsUpgradeProvider, IDisposable
   {
     /// <summary>
-    /// The default value is cast from a raw number, so the protocol set is whatever SslProtocols
-    /// flags that number holds.
+    /// The default protocol is TLS 1.2.
     /// </summary>
-    public static void Initialize(SslProtocols n = (SslProtocols) 3072)
+    public static void Initialize(SslProtocols n = SslProtocols.Tls12)
     {
       // Static and shared by every provider, so set it before registering the factory.
       UseSslProtocols = n;

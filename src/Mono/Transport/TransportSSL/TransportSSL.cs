@@ -19,7 +19,7 @@ namespace Proxy.Mono.Transport.TransportSSL {
     /// <summary>
     /// Same default as the upgrade provider; this value is static and shared by all instances.
     /// </summary>
-    public static void Initialize(SslProtocols n = (SslProtocols) 3072)
+    public static void Initialize(SslProtocols n = SslProtocols.Tls12)
     {
       UseSslProtocols = n;
       TransportSSLFactory factory = new TransportSSLFactory ();

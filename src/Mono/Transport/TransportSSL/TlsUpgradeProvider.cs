@@ -20,7 +20,7 @@ namespace Proxy.Mono.Transport.TransportSSL {
     {
       // Static and shared by every provider, so set it before registering the factory.
       UseSslProtocols = n;
-      TransportManager.Instance.RegisterTlsUpgradeProviderFactory((ITlsUpgradeProviderFactory) new TlsUpgradeProviderFactory());
+      TransportManager.Instance.RegisterTlsUpgradeProviderFactory(new TlsUpgradeProviderFactory());
     }
 
     public static SslProtocols UseSslProtocols { get; set; }

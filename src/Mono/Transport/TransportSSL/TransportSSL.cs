@@ -22,8 +22,7 @@ namespace Proxy.Mono.Transport.TransportSSL {
     public static void Initialize(SslProtocols n = SslProtocols.Tls12)
     {
       UseSslProtocols = n;
-      TransportSSLFactory factory = new TransportSSLFactory ();
-      TransportManager.Instance.RegisterTransportFactory(TransportProtocols.SSL, (ITransportFactory) factory);
+      TransportManager.Instance.RegisterTransportFactory(TransportProtocols.SSL, new TransportSSLFactory ());
     }
 
     public static SslProtocols UseSslProtocols { get; set; }

@@ -16,10 +16,10 @@ namespace Proxy.Mono.Transport.TransportSSL {
     /// <summary>
     /// The default protocol is TLS 1.2.
     /// </summary>
-    public static void Initialize(SslProtocols n = SslProtocols.Tls12)
+    public static void Initialize(SslProtocols sslProtocols = SslProtocols.Tls12)
     {
       // Static and shared by every provider, so set it before registering the factory.
-      UseSslProtocols = n;
+      UseSslProtocols = sslProtocols;
       TransportManager.Instance.RegisterTlsUpgradeProviderFactory(new TlsUpgradeProviderFactory());
     }
 

@@ -19,9 +19,9 @@ namespace Proxy.Mono.Transport.TransportSSL {
     /// <summary>
     /// Same default as the upgrade provider; this value is static and shared by all instances.
     /// </summary>
-    public static void Initialize(SslProtocols n = SslProtocols.Tls12)
+    public static void Initialize(SslProtocols sslProtocols = SslProtocols.Tls12)
     {
-      UseSslProtocols = n;
+      UseSslProtocols = sslProtocols;
       TransportManager.Instance.RegisterTransportFactory(TransportProtocols.SSL, new TransportSSLFactory ());
     }
 

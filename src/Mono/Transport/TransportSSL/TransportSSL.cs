@@ -306,18 +306,18 @@ namespace Proxy.Mono.Transport.TransportSSL {
     bool closing;
     public static PeerConnection ExtractPeerData(TcpClient tcpClient) {
       // These defaults are returned when the remote endpoint is not an IPEndPoint.
-      string PeerAddress = "unknown";
-      int PeerPort = 0;
+      string peerAddress = "unknown";
+      int peerPort = 0;
       var ipEndPoint = tcpClient.Client.RemoteEndPoint as IPEndPoint;
 
       if (ipEndPoint != null)
       {
-        PeerPort = ipEndPoint.Port;
-        PeerAddress = ipEndPoint.Address.ToString();
+        peerPort = ipEndPoint.Port;
+        peerAddress = ipEndPoint.Address.ToString();
       }
 
       return new PeerConnection{
-        Protocol = TransportProtocols.TCP, Address = new PeerAddress{Name = PeerAddress, Port = PeerPort}
+        Protocol = TransportProtocols.TCP, Address = new PeerAddress{Name = peerAddress, Port = peerPort}
       };
     }
 
